@@ -2,9 +2,123 @@ using System;
 using System.IO;
 using System.Drawing;
 using System.Threading;
+using CellBorder = Aspose.Cells.CellBorderType;
+using CellColorType = Aspose.Cells.ThemeColorType;
+using CellGradientStyleType = Aspose.Cells.GradientStyleType;
+using CellBackground = Aspose.Cells.BackgroundType;
 
 namespace MakeDiffs
 {
+	/// <summary>
+	/// A line's or cell's change; a status byte keeps it in its low four bits.
+	/// </summary>
+	internal enum ChangeType
+	{
+		Unchanged,
+		Deleted,
+		Inserted,
+		Imaginary,
+		Modified
+	}
+
+	[Flags]
+	internal enum MatchModes
+	{
+		OneToOne = 0,
+		FirstMatch = 1,
+		BestMatch = 2,
+		FullMatchOnly = 4,
+		KeyColumns = 8
+	}
+
+	internal enum CompareDirection
+	{
+		None,
+		ByRows,
+		ByColumns
+	}
+
+	internal enum MarkDiffType
+	{
+		BottomBorder,
+		CellBackColor,
+		FontColor
+	}
+
+	internal enum SourceFileStates
+	{
+		Undefined,
+		Openning,
+		Ready
+	}
+
+	internal enum CellColorStyle
+	{
+		DefaultStyle,
+		DirectColor,
+		Themed
+	}
+
+	internal struct RowStatus
+	{
+		public byte Status;
+		public int Reference;
+	}
+
+	internal struct CellStatus
+	{
+		public byte Status;
+		public short Reference;
+		public int PreviousColor1;
+		public int PreviousColor2;
+		public byte PreviousPattern;
+		public byte PreviousBorderType;
+		public double PreviousTint1;
+		public double PreviousTint2;
+	}
+
+	/// <summary>
+	/// The formatting a cell had before it was marked, as CellArray.GetOldStyle rebuilds it.
+	/// </summary>
+	internal struct OldStyleData
+	{
+		public struct BordersData
+		{
+			public CellBorder BorderType;
+			public Color Color;
+			public CellColorStyle ColorStyle;
+			public CellColorType ColorType;
+			public double Tint;
+		}
+
+		public struct BackgroundData
+		{
+			public CellBackground Pattern;
+			public CellGradientStyleType GradientStyle;
+			public int Variant;
+			public Color Color1;
+			public Color Color2;
+			public CellColorStyle ColorStyle1;
+			public CellColorStyle ColorStyle2;
+			public CellColorType ColorType1;
+			public CellColorType ColorType2;
+			public double Tint1;
+			public double Tint2;
+		}
+
+		public struct FontData
+		{
+			public Color Color;
+			public CellColorStyle ColorStyle;
+			public CellColorType ColorType;
+			public double Tint;
+		}
+
+		public MarkDiffType MarkType;
+		public BordersData Borders;
+		public BackgroundData Background;
+		public FontData Font;
+	}
 
 	/// <summary>
 	/// Pairs a source file state with its data and an object to lock on. Empty has Undefined state
