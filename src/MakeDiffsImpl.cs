@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Drawing;
 using Aspose.Cells;
 using Aspose.Cells.Drawing;
+using CellGradientStyleType = Aspose.Cells.GradientStyleType;
 
 namespace MakeDiffs
 {
@@ -309,7 +310,7 @@ namespace MakeDiffs
             List<int> keyColumnIndexes = workbookIndex == 1 ? options.KeyColumnIndexes1 : options.KeyColumnIndexes2;
             // Key-column matching is used only when the match mode includes KeyColumn and at least
             // one key index is given.
-            bool keyColumns = ((options.MatchMode & MatchModes.KeyColumn) > 0) && keyColumnIndexes.Count > 0;
+            bool keyColumns = ((options.MatchMode & MatchModes.KeyColumns) > 0) && keyColumnIndexes.Count > 0;
             Worksheet worksheet = workbook.Worksheets[spreadsheetName];
             if (worksheet == null)
             {
@@ -761,7 +762,7 @@ namespace MakeDiffs
                 if (Interlocked.Read(ref MainForm.ProcessCancelled) == 0)
                 {
                     diffModel1 = diffModel.OldText;
-                    diffModel2 = diffModel.NewText;
+                    this.diffModel2 = diffModel.NewText;
                 }
                 return;
             }
@@ -1289,7 +1290,7 @@ namespace MakeDiffs
                                             // only the keys are guaranteed equal. Without key
                                             // columns, Unchanged means the whole line text was
                                             // equal.
-                                            if ((options.MatchMode & MatchModes.KeyColumn) > 0)
+                                            if ((options.MatchMode & MatchModes.KeyColumns) > 0)
                                             {
                                                 flag = lineInfo1.Type == ChangeType.Modified && lineInfo2.Type == ChangeType.Modified ||
                                                 lineInfo1.Type == ChangeType.Unchanged && lineInfo2.Type == ChangeType.Unchanged;
@@ -1589,7 +1590,7 @@ namespace MakeDiffs
                                     if (lineInfo1 != null && lineInfo2 != null)
                                     {
                                         bool changesDetected;
-                                        if ((options.MatchMode & MatchModes.KeyColumn) > 0)
+                                        if ((options.MatchMode & MatchModes.KeyColumns) > 0)
                                         {
                                             changesDetected = lineInfo1.Type == ChangeType.Modified && lineInfo2.Type == ChangeType.Modified ||
                                                 lineInfo1.Type == ChangeType.Unchanged && lineInfo2.Type == ChangeType.Unchanged;
@@ -1839,7 +1840,7 @@ namespace MakeDiffs
             FormatConditionCollection cellFormats = cell.GetFormatConditions();
             if (cellFormats != null)
             {
-                if (options.MarkDiffType == MarkDiffType.Default) // Cell border
+                if (options.MarkDiffType == MarkDiffType.BottomBorder) // Cell border
                 {
                     Style cellStyle = cell.GetDisplayStyle();
                     if (cellStyle.IsModified(StyleModifyFlag.LeftBorder))
@@ -2696,7 +2697,7 @@ namespace MakeDiffs
                 {
                     cellStatus = (ChangeType)((byte)cellStatus | ConditionalFormattingFlag);
                 }
-                if (options.MarkDiffType == MarkDiffType.Default) // Cell border
+                if (options.MarkDiffType == MarkDiffType.BottomBorder) // Cell border
                 {
                     Border border = cellStyle.Borders[BorderType.TopBorder];
                     borderLineStyle = border.LineStyle;
@@ -3209,7 +3210,7 @@ namespace MakeDiffs
                     statusColor = options.InsertedColor;
                 }
                 Style cellStyle = cell.GetStyle();
-                if (prevStyle.MarkType == MarkDiffType.Default)
+                if (prevStyle.MarkType == MarkDiffType.BottomBorder)
                 {
                     Border border = cellStyle.Borders[BorderType.TopBorder];
                     // A cell is restored only while it still carries the exact mark: a thick top
