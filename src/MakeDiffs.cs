@@ -288,6 +288,7 @@ namespace MakeDiffs
 				if (columns > 0)
 				{
 					int column;
+					short cellReference;
 					int color1;
 					int color2;
 					byte pattern;
@@ -319,15 +320,15 @@ namespace MakeDiffs
 
 					do
 					{
-						// Cell record: status byte, row, column, two colours, pattern, border
-						// type, two tints. The cross reference is not stored, so it comes back as
-						// -1.
+						// Cell record: status byte, row, column, cross reference, two colours,
+						// pattern, border type, two tints.
 						b = stream.ReadByte();
 		
 						if (b != 0xff)
 						{
 							row = stream.ReadInt32();
 							column = stream.ReadInt32();
+							cellReference = stream.ReadInt16();
 							color1 = stream.ReadInt32();
 							color2 = stream.ReadInt32();
 							pattern = stream.ReadByte();
@@ -341,7 +342,7 @@ namespace MakeDiffs
 							}
 							
 							cellStatus.Status = b;
-							cellStatus.Reference = -1;
+							cellStatus.Reference = cellReference;
 							cellStatus.PreviousColor1 = color1;
 							cellStatus.PreviousColor2 = color2;
 							cellStatus.PreviousPattern = pattern;
@@ -504,6 +505,12 @@ namespace MakeDiffs
 					break;
 				
 				case MarkDiffType.CellBackColor:
+					// HighlightCell keeps the fill's first colour in the record's second slot and its
+					// second colour in the first.
+					color1 = cellStatus.PreviousColor2;
+					color2 = cellStatus.PreviousColor1;
+					tint1 = cellStatus.PreviousTint2;
+					tint2 = cellStatus.PreviousTint1;
 					oldStyleData.Background.Tint1 = tint1;
 					oldStyleData.Background.Tint2 = tint2;
 					
