@@ -332,11 +332,11 @@ namespace MakeDiffs
             {
                 // Initialize takes (lines, fields per line). By rows, a line is a sheet row; by
                 // columns, the counts swap so that a line is a sheet column.
-                descriptor.Initialize(range.RowCount, range.ColumnCount, sessionId, ignoreEmptyRowsColumns, options.IgnoreFormulas, !options.IncludeFormatting, options.KeyColumnIndexes1);
+                descriptor.Initialize(range.RowCount, range.ColumnCount, sessionId, ignoreEmptyRowsColumns, options.IgnoreFormulas, !options.IncludeFormatting, keyColumnIndexes);
             }
             else
             {
-                descriptor.Initialize(range.ColumnCount, range.RowCount, sessionId, ignoreEmptyRowsColumns, options.IgnoreFormulas, !options.IncludeFormatting, options.KeyColumnIndexes2);
+                descriptor.Initialize(range.ColumnCount, range.RowCount, sessionId, ignoreEmptyRowsColumns, options.IgnoreFormulas, !options.IncludeFormatting, keyColumnIndexes);
             }
             int firstRow = range.FirstRow;
             int firstColumn = range.FirstColumn;
