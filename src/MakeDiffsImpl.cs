@@ -824,8 +824,13 @@ namespace MakeDiffs
                     return;
                 }
                 // The loop runs to the longer range. The shorter side stops advancing at its
-                // RowCount, so its extra rows are reported as deleted or inserted.
-                int maxLines = Math.Max(range1.RowCount, range2.RowCount);
+                // line count, so its extra lines are reported as deleted or inserted. A line is a
+                // sheet row by rows and a sheet column by columns.
+                int lines1 = LineCount(range1, options.CompareDirection);
+                int lines2 = LineCount(range2, options.CompareDirection);
+                int positions1 = PositionCount(range1, options.CompareDirection);
+                int positions2 = PositionCount(range2, options.CompareDirection);
+                int maxLines = Math.Max(lines1, lines2);
                 if (maxLines <= 0)
                 {
                     return;
@@ -834,9 +839,8 @@ namespace MakeDiffs
                 int firstColumn1 = range1.FirstColumn;
                 int firstRow2 = range2.FirstRow;
                 int firstColumn2 = range2.FirstColumn;
-                if (options.CompareDirection == CompareDirection.ByRows)
                 {
-                    int maxColumns = Math.Max(range1.ColumnCount, range2.ColumnCount);
+                    int maxColumns = Math.Max(positions1, positions2);
 
                     int n1 = 0;
                     int n2 = 0;
@@ -845,37 +849,37 @@ namespace MakeDiffs
                     int count2;
                     int readCount = 0;
                     int dataCount = 0;
-                    // n1 and n2 are sheet-relative row indexes that skip hidden and empty rows on
-                    // each side independently. The visible row k on one side is compared with the
-                    // visible row k on the other.
+                    // n1 and n2 are range-relative line indexes that skip hidden and empty lines
+                    // on each side independently. The visible line k on one side is compared with
+                    // the visible line k on the other.
                     for (; readCount < maxLines || dataCount < maxLines; ++readCount, ++dataCount)
                     {
-                        if (n1 < range1.RowCount)
+                        if (n1 < lines1)
                         {
                             if (!options.IncludeHidden)
                             {
-                                for (; n1 < range1.RowCount && cells1.IsRowHidden(n1 + firstRow1); ++n1);
+                                for (; n1 < lines1 && IsLineHidden(cells1, range1, n1, options.CompareDirection); ++n1);
                             }
                             if (options.IgnoreEmptyRowsColumns)
                             {
-                                for (; n1 < range1.RowCount && WorkbookDescriptor1.IsRowEmpty(n1); ++n1);
+                                for (; n1 < lines1 && WorkbookDescriptor1.IsRowEmpty(n1); ++n1);
                             }
                         }
-                        if (n2 < range2.RowCount)
+                        if (n2 < lines2)
                         {
                             if (!options.IncludeHidden)
                             {
-                                for (; n2 < range2.RowCount && cells2.IsRowHidden(n2 + firstRow2); ++n2);
+                                for (; n2 < lines2 && IsLineHidden(cells2, range2, n2, options.CompareDirection); ++n2);
                             }
                             if (options.IgnoreEmptyRowsColumns)
                             {
-                                for (; n2 < range2.RowCount && WorkbookDescriptor2.IsRowEmpty(n2); ++n2);
+                                for (; n2 < lines2 && WorkbookDescriptor2.IsRowEmpty(n2); ++n2);
                             }
                         }
                         // Cell comparison happens only when both sides still have a row. Otherwise
                         // the remaining row is Deleted in workbook 1 or Inserted in workbook 2.
                         // Empty rows are not marked at all.
-                        if (n1 < range1.RowCount && n2 < range2.RowCount)
+                        if (n1 < lines1 && n2 < lines2)
                         {
                             count1 = 0;
                             count2 = 0;
@@ -892,41 +896,41 @@ namespace MakeDiffs
                                 }
                                 if (!options.IncludeHidden)
                                 {
-                                    for (; count1 < range1.ColumnCount && cells1.IsColumnHidden(count1 + firstColumn1); ++count1);
+                                    for (; count1 < positions1 && IsPositionHidden(cells1, range1, count1, options.CompareDirection); ++count1);
                                 }
                                 if (options.IgnoreEmptyRowsColumns)
                                 {
-                                    for (; count1 < range1.ColumnCount && WorkbookDescriptor1.IsColumnEmpty(count1); ++count1) ;
+                                    for (; count1 < positions1 && WorkbookDescriptor1.IsColumnEmpty(count1); ++count1) ;
                                 }
                                 if (!options.IncludeHidden)
                                 {
-                                    for (; count2 < range2.ColumnCount && cells2.IsColumnHidden(count2 + firstColumn2); ++count2);
+                                    for (; count2 < positions2 && IsPositionHidden(cells2, range2, count2, options.CompareDirection); ++count2);
                                 }
                                 if (options.IgnoreEmptyRowsColumns)
                                 {
-                                    for (; count2 < range2.ColumnCount && WorkbookDescriptor2.IsColumnEmpty(count2); ++count2) ;
+                                    for (; count2 < positions2 && WorkbookDescriptor2.IsColumnEmpty(count2); ++count2) ;
                                 }
                                 cell1 = null;
                                 cell2 = null;
 
-                                if (n1 < range1.RowCount && count1 < range1.ColumnCount)
+                                if (n1 < lines1 && count1 < positions1)
                                 {
-                                    cell1 = range1[n1, count1];
+                                    cell1 = GetCell(range1, n1, count1, options.CompareDirection);
                                 }
-                                if (n2 < range2.RowCount && count2 < range2.ColumnCount)
+                                if (n2 < lines2 && count2 < positions2)
                                 {
-                                    cell2 = range2[n2, count2];
+                                    cell2 = GetCell(range2, n2, count2, options.CompareDirection);
                                 }
                                 if (CompareCells(cell1, cell2, n1, n2, count1, count2, ref options, ref sessionIdStr))
                                 {
                                     // A change counts for a side only if that side actually has
                                     // the cell. A column beyond the narrower range marks only the
                                     // wider side.
-                                    if (n1 < range1.RowCount && count1 < range1.ColumnCount)
+                                    if (n1 < lines1 && count1 < positions1)
                                     {
                                         changed1 = true;
                                     }
-                                    if (n2 < range2.RowCount && count2 < range2.ColumnCount)
+                                    if (n2 < lines2 && count2 < positions2)
                                     {
                                         changed2 = true;
                                     }
@@ -953,21 +957,21 @@ namespace MakeDiffs
                         }
                         else
                         {
-                            if (n1 < range1.RowCount && !WorkbookDescriptor1.IsRowEmpty(n1))
+                            if (n1 < lines1 && !WorkbookDescriptor1.IsRowEmpty(n1))
                             {
                                 WorkbookDescriptor1.SetRowStatus(n1, (byte)ChangeType.Deleted, n2);
                             }
-                            if (n2 < range2.RowCount && !WorkbookDescriptor2.IsRowEmpty(n2))
+                            if (n2 < lines2 && !WorkbookDescriptor2.IsRowEmpty(n2))
                             {
                                 WorkbookDescriptor2.SetRowStatus(n2, (byte)ChangeType.Inserted, n1);
                             }
                         }
 
-                        if (n1 < range1.RowCount)
+                        if (n1 < lines1)
                         {
                             ++n1;
                         }
-                        if (n2 < range2.RowCount)
+                        if (n2 < lines2)
                         {
                             ++n2;
                         }
@@ -1033,8 +1037,8 @@ namespace MakeDiffs
                             int num8 = -1;
 
                             // Both sorted index lists must exist for the sorted path. Without
-                            // them, the unsorted by-rows path below is used. By columns with
-                            // sorted lists, this block returns without setting any statuses.
+                            // them, the unsorted path below is used, in either direction. Lines
+                            // are sorted only by rows, so by columns never has sorted lists.
                             List<int> sortedListIndexes1 = WorkbookDescriptor1.SortedListIndexes;
                             List<int> sortedListIndexes2 = WorkbookDescriptor2.SortedListIndexes;
                             if (sortedListIndexes1 != null && sortedListIndexes2 != null)
@@ -1405,8 +1409,12 @@ namespace MakeDiffs
                                     return;
                                 }
                             }
-                            else if (options.CompareDirection == CompareDirection.ByRows)
+                            else
                             {
+                                int lines1 = LineCount(range1, options.CompareDirection);
+                                int lines2 = LineCount(range2, options.CompareDirection);
+                                int positions1 = PositionCount(range1, options.CompareDirection);
+                                int positions2 = PositionCount(range2, options.CompareDirection);
                                 num2 = Math.Max(this.WorkbookDescriptor1.Columns, this.WorkbookDescriptor2.Columns);
                                 i = 0;
                                 j = 0;
@@ -1459,22 +1467,22 @@ namespace MakeDiffs
                                     {
                                         if (!options.IncludeHidden)
                                         {
-                                            for (; i < range1.RowCount && cells1.IsRowHidden(i + firstRow1); ++i);
+                                            for (; i < lines1 && IsLineHidden(cells1, range1, i, options.CompareDirection); ++i);
                                         }
                                         if (options.IgnoreEmptyRowsColumns)
                                         {
-                                            for (; i < range1.RowCount && WorkbookDescriptor1.IsRowEmpty(i); ++i) ;
+                                            for (; i < lines1 && WorkbookDescriptor1.IsRowEmpty(i); ++i) ;
                                         }
                                     }
                                     if (lineInfo2 != null)
                                     {
                                         if (!options.IncludeHidden)
                                         {
-                                            for (; j < range2.RowCount && cells2.IsRowHidden(j + firstRow2); ++j);
+                                            for (; j < lines2 && IsLineHidden(cells2, range2, j, options.CompareDirection); ++j);
                                         }
                                         if (options.IgnoreEmptyRowsColumns)
                                         {
-                                            for (; j < range2.RowCount && WorkbookDescriptor2.IsRowEmpty(j); ++j) ;
+                                            for (; j < lines2 && WorkbookDescriptor2.IsRowEmpty(j); ++j) ;
                                         }
                                     }
                                     if (lineInfo1 != null && i < this.workbookDescriptor1.Rows && lineInfo1.Type != ChangeType.Modified && lineInfo1.Type != ChangeType.Unchanged)
@@ -1519,13 +1527,13 @@ namespace MakeDiffs
                                                 }
                                                 if (!options.IncludeHidden)
                                                 {
-                                                    for (; n1 < range1.ColumnCount && cells1.IsColumnHidden(n1 + firstColumn1); ++n1);
-                                                    for (; n2 < range2.ColumnCount && cells2.IsColumnHidden(n2 + firstColumn2); ++n2);
+                                                    for (; n1 < positions1 && IsPositionHidden(cells1, range1, n1, options.CompareDirection); ++n1);
+                                                    for (; n2 < positions2 && IsPositionHidden(cells2, range2, n2, options.CompareDirection); ++n2);
                                                 }
                                                 if (options.IgnoreEmptyRowsColumns)
                                                 {
-                                                    for (; n1 < range1.ColumnCount && WorkbookDescriptor1.IsColumnEmpty(n1); ++n1) ;
-                                                    for (; n2 < range2.ColumnCount && WorkbookDescriptor2.IsColumnEmpty(n2); ++n2) ;
+                                                    for (; n1 < positions1 && WorkbookDescriptor1.IsColumnEmpty(n1); ++n1) ;
+                                                    for (; n2 < positions2 && WorkbookDescriptor2.IsColumnEmpty(n2); ++n2) ;
                                                 }
                                                 if (i < this.WorkbookDescriptor1.Rows && n1 < this.WorkbookDescriptor1.Columns)
                                                 {
@@ -1572,13 +1580,13 @@ namespace MakeDiffs
                                                 }
                                                 if (!options.IncludeHidden)
                                                 {
-                                                    for (; n1 < range1.ColumnCount && cells1.IsColumnHidden(n1 + firstColumn1); ++n1);
-                                                    for (; n2 < range2.ColumnCount && cells2.IsColumnHidden(n2 + firstColumn2); ++n2);
+                                                    for (; n1 < positions1 && IsPositionHidden(cells1, range1, n1, options.CompareDirection); ++n1);
+                                                    for (; n2 < positions2 && IsPositionHidden(cells2, range2, n2, options.CompareDirection); ++n2);
                                                 }
                                                 if (options.IgnoreEmptyRowsColumns)
                                                 {
-                                                    for (; n1 < range1.ColumnCount && WorkbookDescriptor1.IsColumnEmpty(n1); ++n1) ;
-                                                    for (; n2 < range2.ColumnCount && WorkbookDescriptor2.IsColumnEmpty(n2); ++n2) ;
+                                                    for (; n1 < positions1 && WorkbookDescriptor1.IsColumnEmpty(n1); ++n1) ;
+                                                    for (; n2 < positions2 && WorkbookDescriptor2.IsColumnEmpty(n2); ++n2) ;
                                                 }
                                                 if (j < this.WorkbookDescriptor2.Rows && n2 < this.WorkbookDescriptor2.Columns)
                                                 {
@@ -1613,24 +1621,24 @@ namespace MakeDiffs
                                                 }
                                                 if (!options.IncludeHidden)
                                                 {
-                                                    for (; n1 < range1.ColumnCount && cells1.IsColumnHidden(n1 + firstColumn1); ++n1);
-                                                    for (; n2 < range2.ColumnCount && cells2.IsColumnHidden(n2 + firstColumn2); ++n2);
+                                                    for (; n1 < positions1 && IsPositionHidden(cells1, range1, n1, options.CompareDirection); ++n1);
+                                                    for (; n2 < positions2 && IsPositionHidden(cells2, range2, n2, options.CompareDirection); ++n2);
                                                 }
                                                 if (options.IgnoreEmptyRowsColumns)
                                                 {
-                                                    for (; n1 < range1.ColumnCount && WorkbookDescriptor1.IsColumnEmpty(n1); ++n1) ;
-                                                    for (; n2 < range2.ColumnCount && WorkbookDescriptor2.IsColumnEmpty(n2); ++n2) ;
+                                                    for (; n1 < positions1 && WorkbookDescriptor1.IsColumnEmpty(n1); ++n1) ;
+                                                    for (; n2 < positions2 && WorkbookDescriptor2.IsColumnEmpty(n2); ++n2) ;
                                                 }
                                                 cell1 = null;
                                                 cell2 = null;
 
-                                                if (i < range1.RowCount && n1 < range1.ColumnCount)
+                                                if (i < lines1 && n1 < positions1)
                                                 {
-                                                    cell1 = range1[i, n1];
+                                                    cell1 = GetCell(range1, i, n1, options.CompareDirection);
                                                 }
-                                                if (j < range2.RowCount && n2 < range2.ColumnCount)
+                                                if (j < lines2 && n2 < positions2)
                                                 {
-                                                    cell2 = range2[j, n2];
+                                                    cell2 = GetCell(range2, j, n2, options.CompareDirection);
                                                 }
                                                 if (CompareCells(cell1, cell2, i, j, n1, n2, ref options, ref sessionIdStr))
                                                 {
@@ -1708,6 +1716,37 @@ namespace MakeDiffs
         }
 
         public static object LockObject = new object();
+
+        /// <summary>
+        /// How many lines the range has: its rows by rows, its columns by columns.
+        /// </summary>
+        private static int LineCount(Range range, CompareDirection direction)
+        {
+            return direction == CompareDirection.ByRows ? range.RowCount : range.ColumnCount;
+        }
+
+        private static int PositionCount(Range range, CompareDirection direction)
+        {
+            return direction == CompareDirection.ByRows ? range.ColumnCount : range.RowCount;
+        }
+
+        private static bool IsLineHidden(Cells cells, Range range, int line, CompareDirection direction)
+        {
+            return direction == CompareDirection.ByRows ? cells.IsRowHidden(line + range.FirstRow) : cells.IsColumnHidden(line + range.FirstColumn);
+        }
+
+        private static bool IsPositionHidden(Cells cells, Range range, int position, CompareDirection direction)
+        {
+            return IsLineHidden(cells, range, position, direction == CompareDirection.ByRows ? CompareDirection.ByColumns : CompareDirection.ByRows);
+        }
+
+        /// <summary>
+        /// The cell at a line and a position of the range, in either direction.
+        /// </summary>
+        private static Cell GetCell(Range range, int line, int position, CompareDirection direction)
+        {
+            return direction == CompareDirection.ByRows ? range[line, position] : range[position, line];
+        }
 
         /// <summary>
         /// Records a per-cell status in both descriptors and returns whether the pair differs. Text
