@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using Xunit;
 
@@ -15,13 +16,22 @@ namespace MakeDiffs.Tests
 		{
 			string path1 = Book("a.xlsx", new Sheet("id|name|qty", "1|apple|3", "2|pear|5", "3|plum|7"));
 			string path2 = Book("b.xlsx", new Sheet("id|name|qty", "1|apple|4", "9|kiwi|1", "2|pear|5", "3|plum|7"));
+			TestForm form = NewForm();
 			Comparing(path1, path2, "A1:C4", "A1:C5");
 			MainForm.Options.MatchMode = MatchModes.FullMatchOnly;
+			IntPtr handle = IntPtr.Zero;
 
-			var messages = Run();
+			var messages = RunForm(form, f =>
+			{
+				handle = f.Handle;
+				f.Deliver(MainForm.WM_PROCESS_DOCUMENTS, IntPtr.Zero, IntPtr.Zero);
+			});
 
-			Assert.Contains(messages, m => m.Contains("WM_MAKEDIFFS_WORKBOOK_READY"));
-			Assert.DoesNotContain(messages, m => m.Contains("WM_COPYDATA"));
+			Assert.Contains("hwnd=1 msg=WM_MAKEDIFFS_LOADED wParam=" + handle + " lParam=0", messages);
+			Assert.Equal(new[] { "2 0", "2 1", "3 0", "3 1", "4 0", "4 1", "5 0", "5 1", "6 0", "6 1", "7 1" }, messages.Where(m => m.Contains("msg=WM_MAKEDIFFS_PROGRESS")).Select(m => Regex.Replace(m, ".*wParam=(.*) lParam=", "$1 ")).Take(11));
+			Assert.Equal(2, messages.Count(m => m.Contains("msg=WM_MAKEDIFFS_RESULTS_READY")));
+			Assert.Equal(new[] { "hwnd=1 msg=WM_MAKEDIFFS_WORKBOOK_READY wParam=1 lParam=1", "hwnd=1 msg=WM_MAKEDIFFS_WORKBOOK_READY wParam=2 lParam=1" }, messages.Where(m => m.Contains("WORKBOOK_READY")).OrderBy(m => m));
+			Assert.Equal("hwnd=1 msg=WM_MAKEDIFFS_PROGRESS wParam=" + (int)Utilities.MakeDifsProgressMessages.RawResults + " lParam=" + (int)Utilities.MakeDifsExitCodes.ExitWithComplete, messages.Last());
 			// Row 2 changed: deleted on side 1, inserted on side 2; row "9|kiwi|1" inserted.
 			Assert.Equal(new[] { "A2", "B2", "C2" }, Cells(Path.Combine(Folder, "_a.xlsx"), "Sheet1", ThickTop(Color.Blue)));
 			Assert.Equal(new[] { "A2", "B2", "C2", "A3", "B3", "C3" }, Cells(Path.Combine(Folder, "_b.xlsx"), "Sheet1", ThickTop(Color.Red)));
@@ -32,6 +42,19 @@ namespace MakeDiffs.Tests
 				Assert.Equal(new byte[] { 0, 2, 2, 0, 0 }, Enumerable.Range(0, 5).Select(i => results[i]).ToArray());
 				Assert.Equal((byte)ChangeType.Inserted, results[2, 1]);
 			}
+		}
+
+		[Fact]
+		public void An_unknown_sheet_fails_the_step_and_reaches_the_client_as_an_error()
+		{
+			string path1 = Book("a.xlsx", new Sheet("a|1"));
+			string path2 = Book("b.xlsx", new Sheet("a|1"));
+			Comparing(path1, path2, "A1:B1", "A1:B1", "Sheet1", "Sheet9");
+
+			var messages = Run();
+
+			Assert.Contains(messages, m => m.StartsWith("hwnd=1 msg=WM_COPYDATA wParam=0 dwData=" + (int)Utilities.MakeDifsProgressMessages.Error) && m.Contains("Unknown sheet name."));
+			Assert.Equal("hwnd=1 msg=WM_MAKEDIFFS_PROGRESS wParam=" + (int)Utilities.MakeDifsProgressMessages.PreparingDocuments + " lParam=" + (int)Utilities.MakeDifsProgressSubmessages.Failed, messages.Last());
 		}
 
 		[Fact]

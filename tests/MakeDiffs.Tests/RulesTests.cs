@@ -107,6 +107,21 @@ namespace MakeDiffs.Tests
 		}
 
 		[Fact]
+		public void The_border_mark_also_edges_the_next_line_but_not_below_the_range()
+		{
+			string path1 = Book("a.xlsx", new Sheet("", "|apple|1", "|pear|2", "|plum|3"));
+			string path2 = Book("b.xlsx", new Sheet("", "|apple|1", "|pear|9", "|plum|4"));
+			Comparing(path1, path2, "B2:C4", "B2:C4");
+			MainForm.Options.MatchMode = MatchModes.OneToOne;
+
+			Run();
+
+			string output = Path.Combine(Folder, "_b.xlsx");
+			Assert.Equal(new[] { "C3", "C4" }, Cells(output, "Sheet1", ThickTop(Color.Green)));
+			Assert.Equal(new[] { "C4" }, Cells(output, "Sheet1", s => s.Border.BottomBorder == XLBorderStyleValues.Thick));
+		}
+
+		[Fact]
 		public void The_status_line_labels_each_line_and_rollback_removes_it()
 		{
 			string path1 = Book("a.xlsx", new Sheet("id|name", "1|apple", "2|pear"));
