@@ -9,7 +9,7 @@ namespace MakeDiffs.Tests
 	/// <summary>
 	/// The parts the jobs rest on, taken one by one.
 	/// </summary>
-	public class PartsTests
+	public class PartsTests : Fixture
 	{
 		[Fact]
 		public void The_differ_gives_the_changed_blocks_in_order()
