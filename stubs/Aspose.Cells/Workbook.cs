@@ -55,12 +55,20 @@ namespace Aspose.Cells
 			get { return XLMap.ReadStyle(Xl.Style, this); }
 		}
 
-		/// <summary>Writes the workbook as .xlsx to the path; the options change nothing.</summary>
+		/// <summary>
+		/// Writes the workbook as .xlsx to the path; the options change nothing. ClosedXML saves into
+		/// a new stream that it then keeps as its source (saved to a file, it would keep the file,
+		/// which the callers move away before a second save).
+		/// </summary>
 		public void Save(string fileName, OoxmlSaveOptions saveOptions)
 		{
 			try
 			{
-				Xl.SaveAs(fileName);
+				MemoryStream saved = new MemoryStream();
+				Xl.SaveAs(saved);
+				File.WriteAllBytes(fileName, saved.ToArray());
+				source.Dispose();
+				source = saved;
 			}
 			catch (Exception e)
 			{
