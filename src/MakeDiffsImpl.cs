@@ -2765,10 +2765,9 @@ namespace MakeDiffs
                     cellStyle.SetBorder(BorderType.TopBorder, CellBorderType.Thick, statusColor.Color);
                     Range cellRange = worksheet.Cells.CreateRange(cell.Name);
                     cellRange.ApplyStyle(cellStyle, new StyleFlag { Borders = true });
-                    // Skips the neighbour on the last line of the range so the mark does not
-                    // spread below it. Comparing by columns uses ColumnCount because the
-                    // descriptor's lines are columns there.
-                    if (options.CompareDirection == CompareDirection.ByRows ? (cell.Row - range.FirstRow < range.RowCount - 1) : (cell.Row - range.FirstRow < range.ColumnCount - 1))
+                    // Skips the neighbour on the last row of the range so the mark does not
+                    // spread below it, in either direction.
+                    if (cell.Row - range.FirstRow < range.RowCount - 1)
                     {
                         cell = worksheet.Cells[cell.Row + 1, cell.Column];
                         cellStyle = cell.GetStyle();
@@ -3263,7 +3262,7 @@ namespace MakeDiffs
                     Cell cell2 = null;
                     Style cellStyle2 = null;
                     Range cellRange2 = null;
-                    if (options.CompareDirection == CompareDirection.ByRows ? (cell.Row - range.FirstRow < range.RowCount - 1) : (cell.Row - range.FirstRow < range.ColumnCount - 1))
+                    if (cell.Row - range.FirstRow < range.RowCount - 1)
                     {
                         cell2 = worksheet.Cells[cell.Row + 1, cell.Column];
                         cellStyle2 = cell2.GetStyle();
