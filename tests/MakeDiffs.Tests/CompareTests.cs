@@ -77,6 +77,34 @@ namespace MakeDiffs.Tests
 			}
 		}
 
+		[Fact]
+		public void Two_sheets_marked_in_place_with_status_lines_roll_back_to_the_original_workbook()
+		{
+			string path = Book("book.xlsx", new Sheet("name|qty", "apple|10", "pear|3") { Name = "Old" }, new Sheet("name|qty", "apple|13", "kiwi|2", "pear|3") { Name = "New" });
+			List<string> original = Signatures(path, "Old").Concat(Signatures(path, "New")).ToList();
+			Comparing(path, path, "A1:B3", "A1:B4", "Old", "New");
+			MainForm.Options.HiddenSheetName1 = "md1";
+			MainForm.Options.HiddenSheetName2 = "md2";
+			MainForm.Options.AddStatusLine = true;
+			MainForm.Options.CreateNewOutputFile = false;
+			MainForm.Options.MarkDiffType = MarkDiffType.FontColor;
+			Run();
+			Assert.Equal(new[] { "C2", "B3", "C3" }, Cells(path, "New", s => s.Font.FontColor.ColorType == XLColorType.Color && s.Font.FontColor.Color.ToArgb() != System.Drawing.Color.Black.ToArgb()));
+
+			MainForm.Options.Mode = Utilities.MakeDifsModes.Rollback;
+			MainForm.Options.FilePath1 = ResultsFile("1");
+			MainForm.Options.FilePath2 = ResultsFile("2");
+			MainForm.Options.MultiThreaded = false;
+			var messages = Run();
+
+			Assert.Contains("hwnd=1 msg=WM_MAKEDIFFS_ROLLBACK_DONE wParam=1 lParam=3", messages);
+			Assert.Equal(original, Signatures(path, "Old").Concat(Signatures(path, "New")));
+			using (XLWorkbook workbook = new XLWorkbook(path))
+			{
+				Assert.Equal(new[] { "Old", "New" }, workbook.Worksheets.Select(w => w.Name));
+			}
+		}
+
 		[Theory]
 		[InlineData((int)MarkDiffType.BottomBorder)]
 		[InlineData((int)MarkDiffType.CellBackColor)]
@@ -110,11 +138,11 @@ namespace MakeDiffs.Tests
 		/// <summary>
 		/// Each cell's top border, fill and font colour; and any thick bottom border.
 		/// </summary>
-		private static List<string> Signatures(string path)
+		private static List<string> Signatures(string path, string sheet = "Sheet1")
 		{
 			using (XLWorkbook workbook = new XLWorkbook(path))
 			{
-				return workbook.Worksheet("Sheet1").Range("A1:D5").Cells(c => true).Select(c => c.Address + ":" + c.Style.Border.TopBorder + Describe(c.Style.Border.TopBorderColor)
+				return workbook.Worksheet(sheet).Range("A1:D5").Cells(c => true).Select(c => c.Address + ":" + c.GetString() + ":" + c.Style.Border.TopBorder + Describe(c.Style.Border.TopBorderColor)
 					+ " " + c.Style.Fill.PatternType + Describe(c.Style.Fill.BackgroundColor) + " " + Describe(c.Style.Font.FontColor)
 					+ (c.Style.Border.BottomBorder == XLBorderStyleValues.Thick ? " thick bottom" : "")).ToList();
 			}

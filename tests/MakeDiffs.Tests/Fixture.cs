@@ -31,6 +31,7 @@ namespace MakeDiffs.Tests
 			Interlocked.Exchange(ref MainForm.ProcessFailed, 0);
 			Interlocked.Exchange(ref MainForm.ProcessBatchCounter, 0);
 			Interlocked.Exchange(ref Utilities.CancellationPending, 0);
+			MainForm.Options = new MakeDiffsOptions();
 			using (new MainForm())
 			{
 				// The constructor sets the option defaults.
@@ -110,10 +111,12 @@ namespace MakeDiffs.Tests
 		}
 
 		/// <summary>
-		/// Runs one compare or rollback as MainForm.StartWorker does; gives the client's messages.
+		/// Runs one compare or rollback as MainForm.StartWorker does, as a new process would (no
+		/// workbook left open by an earlier run); gives the client's messages.
 		/// </summary>
 		protected List<string> Run()
 		{
+			CompareBuilder.sourceFiles.Clear();
 			Interlocked.Exchange(ref MainForm.SessionID, DateTime.Now.ToBinary());
 			return ClientWindow.Listen(() =>
 			{

@@ -106,19 +106,22 @@ namespace MakeDiffs.Tests
 			Assert.Equal(new byte[] { 4 | 128, 0 }, new[] { results[1][1, 0], results[1][1, 1] });
 		}
 
-		[Fact]
-		public void The_border_mark_also_edges_the_next_line_but_not_below_the_range()
+		[Theory]
+		[InlineData((int)CompareDirection.ByRows, "|apple|1;|pear|2;|plum|3", "|apple|1;|pear|9;|plum|4", "B2:C4", "C3 C4", "C4")]
+		[InlineData((int)CompareDirection.ByColumns, "|apple|pear|plum;|1|2|3", "|apple|pear|plum;|1|9|4", "B2:D3", "C3 D3", "")]
+		public void The_border_mark_also_edges_the_next_row_but_not_below_the_range(int direction, string rows1, string rows2, string range, string tops, string bottoms)
 		{
-			string path1 = Book("a.xlsx", new Sheet("", "|apple|1", "|pear|2", "|plum|3"));
-			string path2 = Book("b.xlsx", new Sheet("", "|apple|1", "|pear|9", "|plum|4"));
-			Comparing(path1, path2, "B2:C4", "B2:C4");
+			string path1 = Book("a.xlsx", new Sheet((";" + rows1).Split(';')));
+			string path2 = Book("b.xlsx", new Sheet((";" + rows2).Split(';')));
+			Comparing(path1, path2, range, range);
+			MainForm.Options.CompareDirection = (CompareDirection)direction;
 			MainForm.Options.MatchMode = MatchModes.OneToOne;
 
 			Run();
 
 			string output = Path.Combine(Folder, "_b.xlsx");
-			Assert.Equal(new[] { "C3", "C4" }, Cells(output, "Sheet1", ThickTop(Color.Green)));
-			Assert.Equal(new[] { "C4" }, Cells(output, "Sheet1", s => s.Border.BottomBorder == XLBorderStyleValues.Thick));
+			Assert.Equal(tops, string.Join(" ", Cells(output, "Sheet1", ThickTop(Color.Green))));
+			Assert.Equal(bottoms, string.Join(" ", Cells(output, "Sheet1", s => s.Border.BottomBorder == XLBorderStyleValues.Thick)));
 		}
 
 		[Fact]
