@@ -125,6 +125,16 @@ namespace MakeDiffs.Tests
 		}
 
 		[Fact]
+		public void A_mark_that_a_conditional_format_hides_is_flagged()
+		{
+			Action<IXLWorksheet> format = sheet => sheet.Range("B1:B2").AddConditionalFormat().WhenGreaterThan(5).Fill.SetBackgroundColor(XLColor.Yellow);
+
+			var results = Compare(new Sheet("apple|1", "pear|2") { Format = format }, new Sheet("apple|1", "pear|7") { Format = format }, () => MainForm.Options.MarkDiffType = MarkDiffType.CellBackColor);
+
+			Assert.Equal(new byte[] { 4, 4 | 64 }, new[] { results[0][1, 1], results[1][1, 1] });
+		}
+
+		[Fact]
 		public void The_status_line_labels_each_line_and_rollback_removes_it()
 		{
 			string path1 = Book("a.xlsx", new Sheet("id|name", "1|apple", "2|pear"));
