@@ -23,6 +23,14 @@ namespace MakeDiffs
     /// </summary>
     internal class SideBySideDiffBuilder : ISideBySideDiffBuilder
     {
+        /// <summary>
+        /// Above this many deleted x inserted lines in one block, BestMatch pairs greedily within
+        /// a window instead of by the full dynamic programme, whose time and memory grow with it.
+        /// </summary>
+        private const long MaxBestMatchCells = 250000;
+
+        private const int BestMatchWindow = 100;
+
         private readonly IDiffer differ;
 
         private readonly MatchModes matchMode;
@@ -191,7 +199,14 @@ namespace MakeDiffs
 
             if ((matchMode & MatchModes.BestMatch) != 0)
             {
-                PairBest(block, oldLines, newLines, new StringSimilarity(), partners);
+                if ((long)deleted * inserted <= MaxBestMatchCells)
+                {
+                    PairBest(block, oldLines, newLines, new StringSimilarity(), partners);
+                }
+                else
+                {
+                    PairBestInWindow(block, oldLines, newLines, new StringSimilarity(), partners);
+                }
             }
             else if ((matchMode & MatchModes.FirstMatch) != 0)
             {
@@ -243,6 +258,35 @@ namespace MakeDiffs
                 else
                 {
                     partners[--i] = --j;
+                }
+            }
+        }
+
+        /// <summary>
+        /// For big blocks: each deleted line in turn takes the most similar of the next
+        /// BestMatchWindow inserted lines after the last paired one.
+        /// </summary>
+        private static void PairBestInWindow(DiffBlock block, StringList oldLines, StringList newLines, StringSimilarity similarity, int[] partners)
+        {
+            int next = 0;
+            for (int i = 0; i < block.DeleteCountA && next < block.InsertCountB; i++)
+            {
+                string oldLine = oldLines[block.DeleteStartA + i] ?? string.Empty;
+                double bestValue = 0;
+                int end = Math.Min(block.InsertCountB, next + BestMatchWindow);
+                for (int j = next; j < end; j++)
+                {
+                    double s = similarity.Similarity(oldLine, newLines[block.InsertStartB + j] ?? string.Empty);
+                    if (s > bestValue)
+                    {
+                        bestValue = s;
+                        partners[i] = j;
+                    }
+                }
+
+                if (partners[i] >= 0)
+                {
+                    next = partners[i] + 1;
                 }
             }
         }

@@ -21,6 +21,23 @@ namespace MakeDiffs.Tests
 		}
 
 		[Fact]
+		public void Best_match_pairs_edited_lines_in_order_in_a_large_block_too()
+		{
+			StringList oldLines = new StringList(true);
+			StringList newLines = new StringList(true);
+			for (int i = 0; i < 600; i++)
+			{
+				oldLines.AppendLine("key" + i + "\0alpha\0" + i);
+				newLines.AppendLine("key" + i + "\0gamma\0" + i);
+			}
+
+			SideBySideDiffModel model = new SideBySideDiffBuilder(new Differ(MatchModes.BestMatch, null, null), MatchModes.BestMatch, null, null, false).BuildDiffModel(oldLines, newLines);
+
+			Assert.Equal(Enumerable.Range(1, 600).Select(i => "Modified " + i), model.OldText.Lines.Select(l => l.Type + " " + l.Position));
+			Assert.Equal(Enumerable.Range(1, 600).Select(i => "Modified " + i), model.NewText.Lines.Select(l => l.Type + " " + l.Position));
+		}
+
+		[Fact]
 		public void String_similarity_counts_shingles_at_the_same_places()
 		{
 			StringSimilarity similarity = new StringSimilarity();
