@@ -91,10 +91,7 @@ namespace MakeDiffs.Tests
 			Run();
 			Assert.Equal(new[] { "C2", "B3", "C3" }, Cells(path, "New", s => s.Font.FontColor.ColorType == XLColorType.Color && s.Font.FontColor.Color.ToArgb() != System.Drawing.Color.Black.ToArgb()));
 
-			MainForm.Options.Mode = Utilities.MakeDifsModes.Rollback;
-			MainForm.Options.FilePath1 = ResultsFile("1");
-			MainForm.Options.FilePath2 = ResultsFile("2");
-			MainForm.Options.MultiThreaded = false;
+			RollingBack();
 			var messages = Run();
 
 			Assert.Contains("hwnd=1 msg=WM_MAKEDIFFS_ROLLBACK_DONE wParam=1 lParam=3", messages);
@@ -124,10 +121,7 @@ namespace MakeDiffs.Tests
 			string output1 = Path.Combine(Folder, "_a.xlsx");
 			Assert.NotEqual(Signatures(path1), Signatures(output1));
 
-			MainForm.Options.Mode = Utilities.MakeDifsModes.Rollback;
-			MainForm.Options.FilePath1 = ResultsFile("1");
-			MainForm.Options.FilePath2 = ResultsFile("2");
-			MainForm.Options.MultiThreaded = false;
+			RollingBack();
 			var messages = Run();
 
 			Assert.Contains("hwnd=1 msg=WM_MAKEDIFFS_ROLLBACK_DONE wParam=1 lParam=1", messages);

@@ -111,6 +111,17 @@ namespace MakeDiffs.Tests
 		}
 
 		/// <summary>
+		/// The options a rollback gets from its switches: the compare's, with the two results files.
+		/// </summary>
+		protected static void RollingBack()
+		{
+			MainForm.Options.Mode = Utilities.MakeDifsModes.Rollback;
+			MainForm.Options.FilePath1 = ResultsFile("1");
+			MainForm.Options.FilePath2 = ResultsFile("2");
+			MainForm.Options.MultiThreaded = false;
+		}
+
+		/// <summary>
 		/// Runs one compare or rollback as MainForm.StartWorker does, as a new process would (no
 		/// workbook left open by an earlier run); gives the client's messages.
 		/// </summary>

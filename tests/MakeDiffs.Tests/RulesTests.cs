@@ -148,9 +148,7 @@ namespace MakeDiffs.Tests
 
 			Assert.Equal(new[] { "Matched", "Different", "Unique", "Matched", "id" }, Column(output, "A", 4).Concat(Column(output, "B", 1)));
 			Assert.Equal(new[] { "A2", "C2", "A3", "B3", "C3" }, Filled("_b.xlsx"));
-			MainForm.Options.Mode = Utilities.MakeDifsModes.Rollback;
-			MainForm.Options.FilePath1 = ResultsFile("1");
-			MainForm.Options.FilePath2 = ResultsFile("2");
+			RollingBack();
 			Run();
 			Assert.Equal(new[] { "id", "1", "3", "2" }, Column(output, "A", 4));
 			Assert.Empty(Filled("_b.xlsx"));
@@ -174,9 +172,7 @@ namespace MakeDiffs.Tests
 
 			Assert.NotEmpty(byRows);
 			Assert.Equal(byRows, Filled("_ta.xlsx").Concat(Filled("_tb.xlsx")).OrderBy(a => a));
-			MainForm.Options.Mode = Utilities.MakeDifsModes.Rollback;
-			MainForm.Options.FilePath1 = ResultsFile("1");
-			MainForm.Options.FilePath2 = ResultsFile("2");
+			RollingBack();
 			Run();
 			Assert.Empty(Filled("_ta.xlsx").Concat(Filled("_tb.xlsx")));
 		}
