@@ -322,6 +322,7 @@ namespace MakeDiffs
                                     }
                                 }
                                 Options.KeyColumnIndexes1.AddRange(list);
+                                Options.KeyColumnIndexes2.AddRange(list);
                             }
                             if (serializedOptions.Contains("SortRows"))
                                 Options.SortRows = (bool)serializedOptions["SortRows"];

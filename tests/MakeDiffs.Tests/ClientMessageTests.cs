@@ -72,6 +72,29 @@ namespace MakeDiffs.Tests
 		}
 
 		[Fact]
+		public void Batch_key_columns_match_the_batch_file_by_key()
+		{
+			string master = Book("m1.xlsx", new Sheet("Id|Name|City", "1|Anna|Oslo", "2|Bob|Rome"));
+			string batch = Book("m2.xlsx", new Sheet("Id|Name|City", "2|Anna|Oslo", "1|Bob|Rome"));
+			TestForm testForm = NewForm();
+			MainForm.Options.Mode = Utilities.MakeDifsModes.Batch;
+			Hashtable options = new Hashtable
+			{
+				{ "MasterFilePath", master }, { "MasterSheetName", "Sheet1" }, { "MasterRange", "A1:C3" },
+				{ "BatchFilePaths", new[] { batch } }, { "BatchSheetNames", new[] { "Sheet1" } },
+				{ "BatchRanges", new[] { "A1:C3" } }, { "MatchMode", 10 }, { "KeyColumnIndexes", "0" }, { "CompareDirection", "byrows" }
+			};
+
+			RunForm(testForm, form => CopyData(form, options));
+
+			string workbookPath;
+			using (CellArray results = Results(ResultsFile("0_1"), out workbookPath))
+				Assert.Equal(new byte[] { 0, 1, 4 }, Enumerable.Range(0, 3).Select(i => results[i]).ToArray());
+			using (CellArray results = Results(ResultsFile("0_2"), out workbookPath))
+				Assert.Equal(new byte[] { 0, 4, 2 }, Enumerable.Range(0, 3).Select(i => results[i]).ToArray());
+		}
+
+		[Fact]
 		public void Batch_options_without_a_master_are_reported_as_an_error()
 		{
 			TestForm testForm = NewForm();
