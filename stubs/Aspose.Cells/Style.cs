@@ -225,15 +225,62 @@ namespace Aspose.Cells
 		public bool FontColor { get; set; }
 	}
 
-	public class Font
+	/// <summary>The colour of a font or a border side: a direct colour or a theme colour.</summary>
+	public abstract class ColorSlot
 	{
 		private readonly Workbook workbook;
 		private Color color = Color.Empty;
 		private ThemeColor theme;
 
-		internal Font(Workbook workbook)
+		internal ColorSlot(Workbook workbook)
 		{
 			this.workbook = workbook;
+		}
+
+		/// <summary>Setting a colour makes it a direct colour and drops any theme colour.</summary>
+		public Color Color
+		{
+			get { return theme != null ? workbook.ResolveTheme(theme) : color; }
+			set
+			{
+				color = XLMap.Plain(value);
+				theme = null;
+			}
+		}
+
+		public int ArgbColor
+		{
+			get { return Color.ToArgb(); }
+		}
+
+		/// <summary>Null for a direct colour; setting one makes the colour themed, null keeps the colour as it shows.</summary>
+		public ThemeColor ThemeColor
+		{
+			get { return theme; }
+			set
+			{
+				color = value == null ? Color : Color.Empty;
+				theme = value;
+			}
+		}
+
+		internal void GetColor(out Color direct, out ThemeColor themeColor)
+		{
+			direct = color;
+			themeColor = theme;
+		}
+
+		internal void SetColor(Color direct, ThemeColor themeColor)
+		{
+			color = direct;
+			theme = themeColor;
+		}
+	}
+
+	public class Font : ColorSlot
+	{
+		internal Font(Workbook workbook) : base(workbook)
+		{
 		}
 
 		public string Name { get; internal set; }
@@ -282,99 +329,16 @@ namespace Aspose.Cells
 		{
 			get { return false; }
 		}
-
-		/// <summary>Setting a colour makes it a direct colour and drops any theme colour.</summary>
-		public Color Color
-		{
-			get { return theme != null ? workbook.ResolveTheme(theme) : color; }
-			set
-			{
-				color = XLMap.Plain(value);
-				theme = null;
-			}
-		}
-
-		public int ArgbColor
-		{
-			get { return Color.ToArgb(); }
-		}
-
-		/// <summary>Null for a direct colour; setting one makes the colour themed, null keeps the colour as it shows.</summary>
-		public ThemeColor ThemeColor
-		{
-			get { return theme; }
-			set
-			{
-				color = value == null ? Color : Color.Empty;
-				theme = value;
-			}
-		}
-
-		internal void GetColor(out Color direct, out ThemeColor themeColor)
-		{
-			direct = color;
-			themeColor = theme;
-		}
-
-		internal void SetColor(Color direct, ThemeColor themeColor)
-		{
-			color = direct;
-			theme = themeColor;
-		}
 	}
 
 	/// <summary>One side of a cell's border. A side with no line has no colour.</summary>
-	public class Border
+	public class Border : ColorSlot
 	{
-		private readonly Workbook workbook;
-		private Color color = Color.Empty;
-		private ThemeColor theme;
-
-		internal Border(Workbook workbook)
+		internal Border(Workbook workbook) : base(workbook)
 		{
-			this.workbook = workbook;
 		}
 
 		public CellBorderType LineStyle { get; set; }
-
-		/// <summary>Setting a colour makes it a direct colour and drops any theme colour.</summary>
-		public Color Color
-		{
-			get { return theme != null ? workbook.ResolveTheme(theme) : color; }
-			set
-			{
-				color = XLMap.Plain(value);
-				theme = null;
-			}
-		}
-
-		public int ArgbColor
-		{
-			get { return Color.ToArgb(); }
-		}
-
-		/// <summary>Null for a direct colour; setting one makes the colour themed, null keeps the colour as it shows.</summary>
-		public ThemeColor ThemeColor
-		{
-			get { return theme; }
-			set
-			{
-				color = value == null ? Color : Color.Empty;
-				theme = value;
-			}
-		}
-
-		internal void GetColor(out Color direct, out ThemeColor themeColor)
-		{
-			direct = color;
-			themeColor = theme;
-		}
-
-		internal void SetColor(Color direct, ThemeColor themeColor)
-		{
-			color = direct;
-			theme = themeColor;
-		}
 	}
 
 	/// <summary>The eight border entries of a style, live: changing one changes the style.</summary>
