@@ -625,6 +625,10 @@ namespace MakeDiffs
                     }
                     makeDiffsImpl.SetWorkbook1(workbook, fs);
                     makeDiffsImpl.SetWorkbook2(workbook, fs);
+                    // Both paths name this workbook, and Ready gives each of them the lock object
+                    // that PrepareResults takes, also where the two spellings differ in case.
+                    SetSourceFileState(options.FilePath1, SourceFileStates.Ready, workbook);
+                    SetSourceFileState(options.FilePath2, SourceFileStates.Ready, workbook);
                 }
 
                 Interlocked.Exchange(ref TaskBusy, 0);
@@ -893,21 +897,26 @@ namespace MakeDiffs
 
         private void PrepareResults(MakeDiffsOptions options)
         {
+            object lockObject1 = GetSourceFileLockObject(options.FilePath1);
+            object lockObject2 = GetSourceFileLockObject(options.FilePath2);
+            bool lockTaken1 = false, lockTaken2 = false;
             try
             {
                 // Both files are locked in a fixed order, 1 then 2, and released in reverse. Any
                 // other code that takes both locks must use the same order to avoid deadlock. If
                 // the two paths are the same, the same monitor is entered twice, which is allowed
-                // because monitors are reentrant.
-                System.Threading.Monitor.Enter(GetSourceFileLockObject(options.FilePath1));
-                System.Threading.Monitor.Enter(GetSourceFileLockObject(options.FilePath2));
+                // because monitors are reentrant. Only a lock that was taken is released.
+                System.Threading.Monitor.Enter(lockObject1, ref lockTaken1);
+                System.Threading.Monitor.Enter(lockObject2, ref lockTaken2);
 
                 makeDiffsImpl.PrepareResults(options, Interlocked.Read(ref MainForm.SessionID));
             }
             finally
             {
-                System.Threading.Monitor.Exit(GetSourceFileLockObject(options.FilePath2));
-                System.Threading.Monitor.Exit(GetSourceFileLockObject(options.FilePath1));
+                if (lockTaken2)
+                    System.Threading.Monitor.Exit(lockObject2);
+                if (lockTaken1)
+                    System.Threading.Monitor.Exit(lockObject1);
             }
         }
 

@@ -57,11 +57,13 @@ namespace MakeDiffs.Tests
 			Assert.Equal("hwnd=1 msg=WM_MAKEDIFFS_PROGRESS wParam=" + (int)Utilities.MakeDifsProgressMessages.PreparingDocuments + " lParam=" + (int)Utilities.MakeDifsProgressSubmessages.Failed, messages.Last());
 		}
 
-		[Fact]
-		public void Compare_two_sheets_of_one_workbook_marks_both_in_one_output_with_the_hidden_sheets()
+		[Theory]
+		[InlineData("book.xlsx")]
+		[InlineData("BOOK.xlsx")] // the same workbook for the client (paths ignore case), one thread
+		public void Compare_two_sheets_of_one_workbook_marks_both_in_one_output_with_the_hidden_sheets(string name2)
 		{
 			string path = Book("book.xlsx", new Sheet("name|qty", "apple|10") { Name = "Old" }, new Sheet("name|qty", "apple|13") { Name = "New" });
-			Comparing(path, path, "A1:B2", "A1:B2", "Old", "New");
+			Comparing(path, Path.Combine(Folder, name2), "A1:B2", "A1:B2", "Old", "New");
 			MainForm.Options.HiddenSheetName1 = "md1";
 			MainForm.Options.HiddenSheetName2 = "md2";
 
