@@ -871,7 +871,7 @@ namespace MakeDiffs
                                               (IntPtr)(int)Utilities.MakeDifsProgressMessages.RawResults,
                                               (IntPtr)(int)Utilities.MakeDifsExitCodes.ExitWithCancel);
                     }
-                    else if (Interlocked.Read(ref ProcessFailed) == 0)
+                    else if (Interlocked.Read(ref ProcessFailed) == 1)
                     {
                         Utilities.SendMessage(Options.ClientWindowHandle, Utilities.WM_MAKEDIFFS_PROGRESS,
                             (IntPtr) (int) Utilities.MakeDifsProgressMessages.RawResults,

@@ -105,6 +105,25 @@ namespace MakeDiffs.Tests
 			Assert.Contains(messages, m => m.Contains("msg=WM_COPYDATA") && m.Contains("The 'MasterFilePath' option is empty."));
 		}
 
+		[Fact]
+		public void A_failed_batch_task_is_reported_to_the_client_as_failed()
+		{
+			string master = Book("master.xlsx", new Sheet("a|1"));
+			string other = Book("other.xlsx", new Sheet("a|1"));
+			TestForm testForm = NewForm();
+			MainForm.Options.Mode = Utilities.MakeDifsModes.Batch;
+			Hashtable options = new Hashtable
+			{
+				{ "MasterFilePath", master }, { "MasterSheetName", "Sheet1" }, { "MasterRange", "A1:B1" }, { "BatchFilePaths", new[] { other } },
+				{ "BatchSheetNames", new[] { "Sheet9" } }, { "BatchRanges", new[] { "A1:B1" } }, { "CompareDirection", "byrows" }
+			};
+
+			var messages = RunForm(testForm, form => CopyData(form, options));
+
+			Assert.Contains(messages, m => m.Contains("msg=WM_COPYDATA") && m.Contains("Unknown sheet name."));
+			Assert.Contains("hwnd=1 msg=WM_MAKEDIFFS_PROGRESS wParam=" + (int)Utilities.MakeDifsProgressMessages.RawResults + " lParam=" + (int)Utilities.MakeDifsExitCodes.ExitWithFailed, messages);
+		}
+
 		/// <summary>
 		/// Hands the form the batch options as the client does: a SOAP Hashtable in WM_COPYDATA.
 		/// </summary>
