@@ -223,6 +223,7 @@ namespace MakeDiffs
                             using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(data)))
                             {
                                 var f = new System.Runtime.Serialization.Formatters.Soap.SoapFormatter(null, new StreamingContext(StreamingContextStates.CrossProcess));
+                                f.Binder = new OptionsBinder();
                                 serializedOptions = (Hashtable)f.Deserialize(ms);
                             }
 
@@ -963,6 +964,25 @@ namespace MakeDiffs
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Binds only the types that the batch options' Hashtable holds, so that a message sent to
+        /// this window cannot make the formatter create any other type.
+        /// </summary>
+        private sealed class OptionsBinder : SerializationBinder
+        {
+            private static readonly Type[] OptionTypes = { typeof(Hashtable), typeof(object[]), typeof(string), typeof(string[]), typeof(bool), typeof(int) };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type type in OptionTypes)
+                {
+                    if (type.FullName == typeName)
+                        return type;
+                }
+                throw new SerializationException("The type '" + typeName + "' is not one of the batch options' types.");
+            }
         }
 
         private void InitializeComponent()

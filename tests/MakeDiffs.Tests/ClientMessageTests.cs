@@ -124,6 +124,24 @@ namespace MakeDiffs.Tests
 			Assert.Contains("hwnd=1 msg=WM_MAKEDIFFS_PROGRESS wParam=" + (int)Utilities.MakeDifsProgressMessages.RawResults + " lParam=" + (int)Utilities.MakeDifsExitCodes.ExitWithFailed, messages);
 		}
 
+		[Fact]
+		public void Batch_options_holding_a_type_that_no_option_takes_are_refused()
+		{
+			string master = Book("master.xlsx", new Sheet("a|1"));
+			TestForm testForm = NewForm();
+			MainForm.Options.Mode = Utilities.MakeDifsModes.Batch;
+			Hashtable options = new Hashtable
+			{
+				{ "MasterFilePath", master }, { "MasterSheetName", "Sheet1" }, { "MasterRange", "A1:B1" }, { "BatchFilePaths", new[] { master } },
+				{ "BatchSheetNames", new[] { "Sheet1" } }, { "BatchRanges", new[] { "A1:B1" } }, { "CompareDirection", "byrows" }, { "Source", new Uri(master) }
+			};
+
+			var messages = RunForm(testForm, form => CopyData(form, options));
+
+			Assert.Contains(messages, m => m.Contains("msg=WM_COPYDATA") && m.Contains("System.Uri"));
+			Assert.Empty(ResultsFiles());
+		}
+
 		/// <summary>
 		/// Hands the form the batch options as the client does: a SOAP Hashtable in WM_COPYDATA.
 		/// </summary>
