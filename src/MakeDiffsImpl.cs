@@ -675,7 +675,7 @@ namespace MakeDiffs
             // Missing theme colours contribute -1 so that "no theme" differs from a theme type
             // with value 0.
             buffer.Append(font.ThemeColor == null ? -1 : (int)font.ThemeColor.ColorType);
-            buffer.Append(font.ThemeColor == null ? -1 : (int)font.ThemeColor.Tint);
+            buffer.Append(font.ThemeColor == null ? -1 : font.ThemeColor.Tint);
             buffer.Append(font.Color.ToArgb());
             buffer.Append(font.CapsType);
             buffer.Append(font.Charset);
@@ -694,7 +694,7 @@ namespace MakeDiffs
         private void BorderToText(Border border, StringBuilder buffer)
         {
             buffer.Append(border.ThemeColor == null ? -1 : (int)border.ThemeColor.ColorType);
-            buffer.Append(border.ThemeColor == null ? -1 : (int)border.ThemeColor.Tint);
+            buffer.Append(border.ThemeColor == null ? -1 : border.ThemeColor.Tint);
             buffer.Append(border.Color.ToArgb());
             buffer.Append(border.LineStyle);
         }
@@ -2101,10 +2101,8 @@ namespace MakeDiffs
                 return false;
             }
 
-            // Tints are truncated to int before comparing, so tints such as 0.2 and 0.4 compare
-            // equal here. StyleToHashedText also casts to int in FontToText and BorderToText.
-            double t1 = border1.ThemeColor == null ? -1 : (int)border1.ThemeColor.Tint;
-            double t2 = border2.ThemeColor == null ? -1 : (int)border2.ThemeColor.Tint;
+            double t1 = border1.ThemeColor == null ? -1 : border1.ThemeColor.Tint;
+            double t2 = border2.ThemeColor == null ? -1 : border2.ThemeColor.Tint;
             if (t1 != t2)
             {
                 return false;
@@ -2140,8 +2138,8 @@ namespace MakeDiffs
                 return false;
             }
 
-            double t1 = font1.ThemeColor == null ? -1 : (int)font1.ThemeColor.Tint;
-            double t2 = font2.ThemeColor == null ? -1 : (int)font2.ThemeColor.Tint;
+            double t1 = font1.ThemeColor == null ? -1 : font1.ThemeColor.Tint;
+            double t2 = font2.ThemeColor == null ? -1 : font2.ThemeColor.Tint;
             if (t1 != t2)
             {
                 return false;
