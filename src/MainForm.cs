@@ -918,7 +918,7 @@ namespace MakeDiffs
                         {
                             // If the exception is not serializable:
                             if (ms.Length > 0)
-                                ms.Position = 0;
+                                ms.SetLength(0);
 
                             // Create new base exception with just a message
                             error = new ApplicationException(error.Message);
@@ -931,7 +931,7 @@ namespace MakeDiffs
                         {
                             ms.Position = 0;
                             data = new StringBuilder();
-                            data.Append(Encoding.UTF8.GetString(ms.GetBuffer()));
+                            data.Append(Encoding.UTF8.GetString(ms.ToArray()));
                         }
 
                         #endregion Work with streams
