@@ -71,7 +71,7 @@ namespace MakeDiffs
 		{
 			if (BatchFilePaths == null || BatchSheetNames == null || BatchRanges == null)
 			{
-				throw new ArgumentNullException("The file list is not initialized.", nameof(BatchFilePaths));
+				throw new ArgumentNullException(nameof(BatchFilePaths), "The file list is not initialized.");
 			}
 
 			if (BatchFilePaths.Length == 0 || BatchSheetNames.Length == 0 || BatchRanges.Length == 0)
