@@ -2,10 +2,7 @@ using System;
 using System.IO;
 using System.Drawing;
 using System.Threading;
-using CellBorder = Aspose.Cells.CellBorderType;
-using CellColorType = Aspose.Cells.ThemeColorType;
-using CellGradientStyleType = Aspose.Cells.GradientStyleType;
-using CellBackground = Aspose.Cells.BackgroundType;
+using Aspose.Cells;
 
 namespace MakeDiffs
 {
@@ -84,24 +81,24 @@ namespace MakeDiffs
 	{
 		public struct BordersData
 		{
-			public CellBorder BorderType;
+			public CellBorderType BorderType;
 			public Color Color;
 			public CellColorStyle ColorStyle;
-			public CellColorType ColorType;
+			public ThemeColorType ColorType;
 			public double Tint;
 		}
 
 		public struct BackgroundData
 		{
-			public CellBackground Pattern;
-			public CellGradientStyleType GradientStyle;
+			public BackgroundType Pattern;
+			public GradientStyleType GradientStyle;
 			public int Variant;
 			public Color Color1;
 			public Color Color2;
 			public CellColorStyle ColorStyle1;
 			public CellColorStyle ColorStyle2;
-			public CellColorType ColorType1;
-			public CellColorType ColorType2;
+			public ThemeColorType ColorType1;
+			public ThemeColorType ColorType2;
 			public double Tint1;
 			public double Tint2;
 		}
@@ -110,7 +107,7 @@ namespace MakeDiffs
 		{
 			public Color Color;
 			public CellColorStyle ColorStyle;
-			public CellColorType ColorType;
+			public ThemeColorType ColorType;
 			public double Tint;
 		}
 
@@ -480,7 +477,7 @@ namespace MakeDiffs
 			switch (markDiffType)
 			{
 				case MarkDiffType.BottomBorder:
-				oldStyleData.Borders.BorderType = (CellBorder)borderType;
+				oldStyleData.Borders.BorderType = (CellBorderType)borderType;
 					
 					oldStyleData.Borders.Tint = tint1;
 					// Flag values are replaced by a tint of 0.0, so only a real theme tint reaches
@@ -500,7 +497,7 @@ namespace MakeDiffs
 					else
 					{
 						oldStyleData.Borders.ColorStyle = CellColorStyle.Themed;
-						oldStyleData.Borders.ColorType = (CellColorType)color1;
+						oldStyleData.Borders.ColorType = (ThemeColorType)color1;
 					}
 					break;
 				
@@ -528,7 +525,7 @@ namespace MakeDiffs
 						else
 						{
 							oldStyleData.Background.ColorStyle1 = CellColorStyle.Themed;
-							oldStyleData.Background.ColorType1 = (CellColorType)color1;
+							oldStyleData.Background.ColorType1 = (ThemeColorType)color1;
 						}
 
 						if (oldStyleData.Background.Tint2 == 2.0)
@@ -540,10 +537,10 @@ namespace MakeDiffs
 						else
 						{
 							oldStyleData.Background.ColorStyle2 = CellColorStyle.Themed;
-							oldStyleData.Background.ColorType2 = (CellColorType)color2;
+							oldStyleData.Background.ColorType2 = (ThemeColorType)color2;
 						}
 
-						oldStyleData.Background.GradientStyle = (CellGradientStyleType)(pattern & 0x7f);
+						oldStyleData.Background.GradientStyle = (GradientStyleType)(pattern & 0x7f);
 						oldStyleData.Background.Variant = borderType;
 					}
 					else
@@ -551,10 +548,10 @@ namespace MakeDiffs
 						// Without the gradient bit, the low seven bits are the fill pattern, and
 						// each colour may also be the default style. The gradient branch never
 						// tests for 3.0.
-						oldStyleData.Background.Pattern = (CellBackground)(pattern & 0x7f);
+						oldStyleData.Background.Pattern = (BackgroundType)(pattern & 0x7f);
 						oldStyleData.Background.Color1 = Color.Empty;
 						oldStyleData.Background.Color2 = Color.Empty;
-						oldStyleData.Background.GradientStyle = CellGradientStyleType.Unknown;
+						oldStyleData.Background.GradientStyle = GradientStyleType.Unknown;
 						
 						if (oldStyleData.Background.Tint1 == 3.0)
 						{
@@ -571,7 +568,7 @@ namespace MakeDiffs
 						else
 						{
 							oldStyleData.Background.ColorStyle1 = CellColorStyle.Themed;
-							oldStyleData.Background.ColorType1 = (CellColorType)color1;
+							oldStyleData.Background.ColorType1 = (ThemeColorType)color1;
 						}
 
 						if (oldStyleData.Background.Tint2 == 3.0)
@@ -589,7 +586,7 @@ namespace MakeDiffs
 						else
 						{
 							oldStyleData.Background.ColorStyle2 = CellColorStyle.Themed;
-							oldStyleData.Background.ColorType2 = (CellColorType)color2;
+							oldStyleData.Background.ColorType2 = (ThemeColorType)color2;
 						}
 					}
 					break;
@@ -613,7 +610,7 @@ namespace MakeDiffs
 					else
 					{
 						oldStyleData.Font.ColorStyle = CellColorStyle.Themed;
-						oldStyleData.Font.ColorType = (CellColorType)color1;
+						oldStyleData.Font.ColorType = (ThemeColorType)color1;
 					}
 					break;
 			}

@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.Drawing;
 using Aspose.Cells;
 using Aspose.Cells.Drawing;
-using CellGradientStyleType = Aspose.Cells.GradientStyleType;
 
 namespace MakeDiffs
 {
@@ -3319,7 +3318,7 @@ namespace MakeDiffs
                     // A known gradient style means the fill was a gradient when it was marked.
                     // Theme-coloured ends are passed as Empty first and then set as theme colours
                     // below.
-                    if (prevStyle.Background.GradientStyle != CellGradientStyleType.Unknown)
+                    if (prevStyle.Background.GradientStyle != GradientStyleType.Unknown)
                     {
                         Color currentColor1 = Color.Empty;
                         Color currentColor2 = Color.Empty;
