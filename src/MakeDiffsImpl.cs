@@ -761,7 +761,7 @@ namespace MakeDiffs
                 if (Interlocked.Read(ref MainForm.ProcessCancelled) == 0)
                 {
                     diffModel1 = diffModel.OldText;
-                    this.diffModel2 = diffModel.NewText;
+                    diffModel2 = diffModel.NewText;
                 }
                 return;
             }
@@ -769,11 +769,11 @@ namespace MakeDiffs
             {
                 throw new ApplicationException("It is not possiible to use in-memory buffer when the 'SortRows' option is turned on.");
             }
-            SideBySideDiffModel diffModel2 = diffBuilder.BuildDiffModel(WorkbookDescriptor1.ConvertToText(), WorkbookDescriptor2.ConvertToText());
+            SideBySideDiffModel textDiffModel = diffBuilder.BuildDiffModel(WorkbookDescriptor1.ConvertToText(), WorkbookDescriptor2.ConvertToText());
             if (Interlocked.Read(ref MainForm.ProcessCancelled) == 0)
             {
-                this.diffModel1 = diffModel2.OldText;
-                this.diffModel2 = diffModel2.NewText;
+                this.diffModel1 = textDiffModel.OldText;
+                this.diffModel2 = textDiffModel.NewText;
             }
         }
 
@@ -993,9 +993,9 @@ namespace MakeDiffs
                 DiffPiece lineInfo2;
                 DiffPiece deleted = null;
                 DiffPiece inserted = null;
-                int num = Math.Max(DiffModel1.Lines.Count, DiffModel2.Lines.Count);
+                int maxLines = Math.Max(DiffModel1.Lines.Count, DiffModel2.Lines.Count);
                 string sessionIdStr = " ";
-                if (num > 0)
+                if (maxLines > 0)
                 {
                     Worksheet worksheet1 = Workbook1.Worksheets[options.SheetName1];
                     if (worksheet1 == null)
@@ -1026,14 +1026,14 @@ namespace MakeDiffs
                         Range range2 = cells2.CreateRange(options.Range2);
                         if (range2 != null)
                         {
-                            int num2;
+                            int maxColumns;
                             int firstRow1 = range1.FirstRow;
                             int firstColumn1 = range1.FirstColumn;
                             int firstRow2 = range2.FirstRow;
                             int firstColumn2 = range2.FirstColumn;
                             int i, j;
-                            int num7 = -1;
-                            int num8 = -1;
+                            int partnerRow1 = -1;
+                            int partnerRow2 = -1;
 
                             // Both sorted index lists must exist for the sorted path. Without
                             // them, the unsorted path below is used, in either direction. Lines
@@ -1044,20 +1044,20 @@ namespace MakeDiffs
                             {
                                 if (options.CompareDirection == CompareDirection.ByRows)
                                 {
-                                    num2 = Math.Max(this.WorkbookDescriptor1.Columns, this.WorkbookDescriptor2.Columns);
-                                    int i4 = 0;
-                                    int i5 = 0;
+                                    maxColumns = Math.Max(this.WorkbookDescriptor1.Columns, this.WorkbookDescriptor2.Columns);
+                                    int line1 = 0;
+                                    int line2 = 0;
                                     int indexInArray1 = 0;
                                     int indexInArray2 = 0;
-                                    for (; i4 < num || i5 < num; ++i4, ++i5)
+                                    for (; line1 < maxLines || line2 < maxLines; ++line1, ++line2)
                                     {
                                         lineInfo1 = null;
                                         lineInfo2 = null;
                                         i = 0;
                                         j = 0;
-                                        if (i4 < DiffModel1.Lines.Count)
+                                        if (line1 < DiffModel1.Lines.Count)
                                         {
-                                            lineInfo1 = DiffModel1.Lines[i4];
+                                            lineInfo1 = DiffModel1.Lines[line1];
                                             // Imaginary lines are padding inserted by the diff to
                                             // align the two sides. They map to no sheet row, so
                                             // they do not advance indexInArray.
@@ -1069,20 +1069,20 @@ namespace MakeDiffs
                                             {
                                                 // deleted and inserted remember whether the current
                                                 // block of changes is ongoing, so later lines in the
-                                                // block can reuse the partner row stored in num7 or
-                                                // num8.
+                                                // block can reuse the partner row stored in
+                                                // partnerRow1 or partnerRow2.
                                                 deleted = lineInfo1;
-                                                num7 = -1;
+                                                partnerRow1 = -1;
                                             }
                                             else
                                             {
                                                 deleted = null;
-                                                num7 = -1;
+                                                partnerRow1 = -1;
                                             }
                                         }
-                                        if (i5 < DiffModel2.Lines.Count)
+                                        if (line2 < DiffModel2.Lines.Count)
                                         {
-                                            lineInfo2 = DiffModel2.Lines[i5];
+                                            lineInfo2 = DiffModel2.Lines[line2];
                                             if (lineInfo2.Type == ChangeType.Imaginary)
                                             {
                                                 lineInfo2 = null;
@@ -1090,12 +1090,12 @@ namespace MakeDiffs
                                             else if (lineInfo2.Type == ChangeType.Inserted)
                                             {
                                                 inserted = lineInfo2;
-                                                num8 = -1;
+                                                partnerRow2 = -1;
                                             }
                                             else
                                             {
                                                 inserted = null;
-                                                num8 = -1;
+                                                partnerRow2 = -1;
                                             }
                                         }
                                         if (lineInfo1 != null)
@@ -1108,7 +1108,7 @@ namespace MakeDiffs
                                             i = sortedListIndexes1[indexInArray1];
                                             if (!options.IncludeHidden || options.IgnoreEmptyRowsColumns)
                                             {
-                                                int num11 = i;
+                                                int ordinal1 = i;
                                                 i = 0;
                                                 while (i < range1.RowCount)
                                                 {
@@ -1122,7 +1122,7 @@ namespace MakeDiffs
                                                         ++i;
                                                         continue;
                                                     }
-                                                    if (--num11 < 0)
+                                                    if (--ordinal1 < 0)
                                                     {
                                                         break;
                                                     }
@@ -1135,7 +1135,7 @@ namespace MakeDiffs
                                             j = sortedListIndexes2[indexInArray2];
                                             if (!options.IncludeHidden || options.IgnoreEmptyRowsColumns)
                                             {
-                                                int num12 = j;
+                                                int ordinal2 = j;
                                                 j = 0;
                                                 while (j < range2.RowCount)
                                                 {
@@ -1149,7 +1149,7 @@ namespace MakeDiffs
                                                         ++j;
                                                         continue;
                                                     }
-                                                    if (--num12 < 0)
+                                                    if (--ordinal2 < 0)
                                                     {
                                                         break;
                                                     }
@@ -1170,22 +1170,22 @@ namespace MakeDiffs
                                                 // example, with 3 consecutive inserted lines
                                                 // starting at j=5, the partner row becomes 8. Later
                                                 // deleted lines in the same block reuse this value
-                                                // through num8.
-                                                int num15 = lineInfo2.UnsortedLine;
-                                                int num16 = j;
-                                                while (num15 < DiffModel2.UnsortedLines.Count && DiffModel2.UnsortedLines[num15].Type == ChangeType.Inserted)
+                                                // through partnerRow2.
+                                                int unsortedLine = lineInfo2.UnsortedLine;
+                                                int partnerRow = j;
+                                                while (unsortedLine < DiffModel2.UnsortedLines.Count && DiffModel2.UnsortedLines[unsortedLine].Type == ChangeType.Inserted)
                                                 {
-                                                    ++num15;
-                                                    ++num16;
+                                                    ++unsortedLine;
+                                                    ++partnerRow;
                                                 }
-                                                this.WorkbookDescriptor1.SetRowStatus(i, (byte)lineInfo1.Type, num16);
-                                                num8 = num16;
+                                                this.WorkbookDescriptor1.SetRowStatus(i, (byte)lineInfo1.Type, partnerRow);
+                                                partnerRow2 = partnerRow;
                                             }
                                             else
                                             {
                                                 if (inserted != null)
                                                 {
-                                                    this.WorkbookDescriptor1.SetRowStatus(i, (byte)lineInfo1.Type, num8);
+                                                    this.WorkbookDescriptor1.SetRowStatus(i, (byte)lineInfo1.Type, partnerRow2);
                                                 }
                                                 else
                                                 {
@@ -1202,7 +1202,7 @@ namespace MakeDiffs
                                                 // the other workbook.
                                                 int n1 = 0;
                                                 int n2 = 0;
-                                                for (int c1 = 0; c1 < num2; ++c1, ++n1, ++n2)
+                                                for (int c1 = 0; c1 < maxColumns; ++c1, ++n1, ++n2)
                                                 {
                                                     if (Interlocked.Read(ref MainForm.ProcessCancelled) == 1)
                                                     {
@@ -1218,9 +1218,9 @@ namespace MakeDiffs
                                                         for (; n1 < range1.ColumnCount && WorkbookDescriptor1.IsColumnEmpty(n1); ++n1) ;
                                                         for (; n2 < range2.ColumnCount && WorkbookDescriptor2.IsColumnEmpty(n2); ++n2) ;
                                                     }
-                                                    // Both Rows and Columns are checked because num2
-                                                    // spans the wider of the two descriptors and can run
-                                                    // past this side's columns.
+                                                    // Both Rows and Columns are checked because
+                                                    // maxColumns spans the wider of the two descriptors
+                                                    // and can run past this side's columns.
                                                     if (i < this.WorkbookDescriptor1.Rows && n1 < this.WorkbookDescriptor1.Columns)
                                                     {
                                                         this.WorkbookDescriptor1.SetCellStatus(i, n1, (byte)ChangeType.Deleted, (short)n2);
@@ -1232,24 +1232,24 @@ namespace MakeDiffs
                                         {
                                             if (lineInfo1 != null && lineInfo1.Type == ChangeType.Deleted)
                                             {
-                                                int num19 = lineInfo1.UnsortedLine;
-                                                int num20 = i;
+                                                int unsortedLine = lineInfo1.UnsortedLine;
+                                                int partnerRow = i;
                                                 // An inserted line paired with a deleted block
                                                 // points to the row before the run of deleted lines.
                                                 // For example, i=7 with two earlier deleted lines
                                                 // gives 5.
-                                                while (--num19 >= 0 && DiffModel1.UnsortedLines[num19].Type == ChangeType.Deleted)
+                                                while (--unsortedLine >= 0 && DiffModel1.UnsortedLines[unsortedLine].Type == ChangeType.Deleted)
                                                 {
-                                                    --num20;
+                                                    --partnerRow;
                                                 }
-                                                this.WorkbookDescriptor2.SetRowStatus(j, (byte)lineInfo2.Type, num20);
-                                                num7 = num20;
+                                                this.WorkbookDescriptor2.SetRowStatus(j, (byte)lineInfo2.Type, partnerRow);
+                                                partnerRow1 = partnerRow;
                                             }
                                             else
                                             {
                                                 if (deleted != null)
                                                 {
-                                                    this.WorkbookDescriptor2.SetRowStatus(j, (byte)lineInfo2.Type, num7);
+                                                    this.WorkbookDescriptor2.SetRowStatus(j, (byte)lineInfo2.Type, partnerRow1);
                                                 }
                                                 else
                                                 {
@@ -1262,7 +1262,7 @@ namespace MakeDiffs
                                             {
                                                 int n1 = 0;
                                                 int n2 = 0;
-                                                for (int c1 = 0; c1 < num2; ++c1, ++n1, ++n2)
+                                                for (int c1 = 0; c1 < maxColumns; ++c1, ++n1, ++n2)
                                                 {
                                                     if (Interlocked.Read(ref MainForm.ProcessCancelled) == 1)
                                                     {
@@ -1287,7 +1287,7 @@ namespace MakeDiffs
                                         }
                                         if (lineInfo1 != null && lineInfo2 != null)
                                         {
-                                            bool flag;
+                                            bool changesDetected;
                                             // With key columns, lines the diff matched as
                                             // Unchanged are still compared cell by cell, because
                                             // only the keys are guaranteed equal. Without key
@@ -1295,20 +1295,20 @@ namespace MakeDiffs
                                             // equal.
                                             if ((options.MatchMode & MatchModes.KeyColumns) > 0)
                                             {
-                                                flag = lineInfo1.Type == ChangeType.Modified && lineInfo2.Type == ChangeType.Modified ||
+                                                changesDetected = lineInfo1.Type == ChangeType.Modified && lineInfo2.Type == ChangeType.Modified ||
                                                 lineInfo1.Type == ChangeType.Unchanged && lineInfo2.Type == ChangeType.Unchanged;
                                             }
                                             else
                                             {
-                                                flag = lineInfo1.Type == ChangeType.Modified && lineInfo2.Type == ChangeType.Modified;
+                                                changesDetected = lineInfo1.Type == ChangeType.Modified && lineInfo2.Type == ChangeType.Modified;
                                             }
-                                            if (flag)
+                                            if (changesDetected)
                                             {
                                                 int n1 = 0;
                                                 int n2 = 0;
                                                 bool changed1 = false;
                                                 bool changed2 = false;
-                                                for (int c1 = 0; c1 < num2; ++c1)
+                                                for (int c1 = 0; c1 < maxColumns; ++c1)
                                                 {
                                                     if (Interlocked.Read(ref MainForm.ProcessCancelled) == 1)
                                                     {
@@ -1414,18 +1414,18 @@ namespace MakeDiffs
                                 int lines2 = LineCount(range2, options.CompareDirection);
                                 int positions1 = PositionCount(range1, options.CompareDirection);
                                 int positions2 = PositionCount(range2, options.CompareDirection);
-                                num2 = Math.Max(this.WorkbookDescriptor1.Columns, this.WorkbookDescriptor2.Columns);
+                                maxColumns = Math.Max(this.WorkbookDescriptor1.Columns, this.WorkbookDescriptor2.Columns);
                                 i = 0;
                                 j = 0;
-                                int num11 = 0;
-                                int num12 = 0;
-                                for (; num11 < num || num12 < num; ++num11, ++num12)
+                                int line1 = 0;
+                                int line2 = 0;
+                                for (; line1 < maxLines || line2 < maxLines; ++line1, ++line2)
                                 {
                                     lineInfo1 = null;
                                     lineInfo2 = null;
-                                    if (num11 < DiffModel1.Lines.Count)
+                                    if (line1 < DiffModel1.Lines.Count)
                                     {
-                                        lineInfo1 = DiffModel1.Lines[num11];
+                                        lineInfo1 = DiffModel1.Lines[line1];
                                         if (lineInfo1.Type == ChangeType.Imaginary)
                                         {
                                             lineInfo1 = null;
@@ -1433,17 +1433,17 @@ namespace MakeDiffs
                                         else if (lineInfo1.Type == ChangeType.Deleted)
                                         {
                                             deleted = lineInfo1;
-                                            num7 = -1;
+                                            partnerRow1 = -1;
                                         }
                                         else
                                         {
                                             deleted = null;
-                                            num7 = -1;
+                                            partnerRow1 = -1;
                                         }
                                     }
-                                    if (num12 < DiffModel2.Lines.Count)
+                                    if (line2 < DiffModel2.Lines.Count)
                                     {
-                                        lineInfo2 = DiffModel2.Lines[num12];
+                                        lineInfo2 = DiffModel2.Lines[line2];
                                         if (lineInfo2.Type == ChangeType.Imaginary)
                                         {
                                             lineInfo2 = null;
@@ -1451,12 +1451,12 @@ namespace MakeDiffs
                                         else if (lineInfo2.Type == ChangeType.Inserted)
                                         {
                                             inserted = lineInfo2;
-                                            num8 = -1;
+                                            partnerRow2 = -1;
                                         }
                                         else
                                         {
                                             inserted = null;
-                                            num8 = -1;
+                                            partnerRow2 = -1;
                                         }
                                     }
                                     // Without sorting, i and j move forward through the sheet.
@@ -1488,24 +1488,24 @@ namespace MakeDiffs
                                     {
                                         if (lineInfo2 != null && lineInfo2.Type == ChangeType.Inserted)
                                         {
-                                            int n = num12;
-                                            int num15 = j;
+                                            int n = line2;
+                                            int partnerRow = j;
                                             // This uses the sorted Lines list itself to find the
                                             // end of the inserted run, unlike the sorted path,
                                             // which uses UnsortedLines.
                                             while (n < DiffModel2.Lines.Count && DiffModel2.Lines[n].Type == ChangeType.Inserted)
                                             {
                                                 ++n;
-                                                ++num15;
+                                                ++partnerRow;
                                             }
-                                            this.WorkbookDescriptor1.SetRowStatus(i, (byte)lineInfo1.Type, num15);
-                                            num8 = num15;
+                                            this.WorkbookDescriptor1.SetRowStatus(i, (byte)lineInfo1.Type, partnerRow);
+                                            partnerRow2 = partnerRow;
                                         }
                                         else
                                         {
                                             if (inserted != null)
                                             {
-                                                this.WorkbookDescriptor1.SetRowStatus(i, (byte)lineInfo1.Type, num8);
+                                                this.WorkbookDescriptor1.SetRowStatus(i, (byte)lineInfo1.Type, partnerRow2);
                                             }
                                             else
                                             {
@@ -1518,7 +1518,7 @@ namespace MakeDiffs
                                         {
                                             int n1 = 0;
                                             int n2 = 0;
-                                            for (int c1 = 0; c1 < num2; ++c1, ++n1, ++n2)
+                                            for (int c1 = 0; c1 < maxColumns; ++c1, ++n1, ++n2)
                                             {
                                                 if (Interlocked.Read(ref MainForm.ProcessCancelled) == 1)
                                                 {
@@ -1545,20 +1545,20 @@ namespace MakeDiffs
                                     {
                                         if (lineInfo1 != null && lineInfo1.Type == ChangeType.Deleted)
                                         {
-                                            int n = num11;
-                                            int num15 = i;
+                                            int n = line1;
+                                            int partnerRow = i;
                                             while (--n >= 0 && DiffModel1.Lines[n].Type == ChangeType.Deleted)
                                             {
-                                                --num15;
+                                                --partnerRow;
                                             }
-                                            this.WorkbookDescriptor2.SetRowStatus(j, (byte)lineInfo2.Type, num15);
-                                            num7 = num15;
+                                            this.WorkbookDescriptor2.SetRowStatus(j, (byte)lineInfo2.Type, partnerRow);
+                                            partnerRow1 = partnerRow;
                                         }
                                         else
                                         {
                                             if (deleted != null)
                                             {
-                                                this.WorkbookDescriptor2.SetRowStatus(j, (byte)lineInfo2.Type, num7);
+                                                this.WorkbookDescriptor2.SetRowStatus(j, (byte)lineInfo2.Type, partnerRow1);
                                             }
                                             else
                                             {
@@ -1571,7 +1571,7 @@ namespace MakeDiffs
                                         {
                                             int n1 = 0;
                                             int n2 = 0;
-                                            for (int c1 = 0; c1 < num2; ++c1, ++n1, ++n2)
+                                            for (int c1 = 0; c1 < maxColumns; ++c1, ++n1, ++n2)
                                             {
                                                 if (Interlocked.Read(ref MainForm.ProcessCancelled) == 1)
                                                 {
@@ -1612,7 +1612,7 @@ namespace MakeDiffs
                                             int n2 = 0;
                                             bool changed1 = false;
                                             bool changed2 = false;
-                                            for (int c1 = 0; c1 < num2; ++c1)
+                                            for (int c1 = 0; c1 < maxColumns; ++c1)
                                             {
                                                 if (Interlocked.Read(ref MainForm.ProcessCancelled) == 1)
                                                 {
