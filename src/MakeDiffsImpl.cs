@@ -2302,14 +2302,14 @@ namespace MakeDiffs
                     }
                     cells.MemorySetting = MemorySetting.MemoryPreference;
                     bool usingStatusLine = false;
-                    int col1, row1;
+                    int row1, col1;
                     // Only the start corner comes from the range text. A single-cell range reuses
                     // it as the end corner.
-                    CellsHelper.CellNameToIndex(spreadsheetRange.Split(new char[] { ':' })[0], out col1, out row1);
-                    int col2, row2;
+                    CellsHelper.CellNameToIndex(spreadsheetRange.Split(new char[] { ':' })[0], out row1, out col1);
+                    int row2, col2;
                     if (spreadsheetRange.Contains(":"))
                     {
-                        CellsHelper.CellNameToIndex(spreadsheetRange.Split(new char[] { ':' })[1], out col2, out row2);
+                        CellsHelper.CellNameToIndex(spreadsheetRange.Split(new char[] { ':' })[1], out row2, out col2);
                     }
                     else
                     {
@@ -2325,19 +2325,18 @@ namespace MakeDiffs
                         usingStatusLine = true;
                         if (options.CompareDirection == CompareDirection.ByRows)
                         {
-                            row1++;
-                            row2++;
-                        }
-                        else
-                        {
                             col1++;
                             col2++;
                         }
+                        else
+                        {
+                            row1++;
+                            row2++;
+                        }
                     }
-                    // Cells.CreateRange here takes (first row, first column, row count, column
-                    // count), while col1 and row1 are passed first. The status cell lookups below
-                    // use firstRow and firstColumn taken from the range it returns.
-                    Range range = cells.CreateRange(col1, row1, col2 - col1 + 1, row2 - row1 + 1);
+                    // The status cell lookups below use firstRow and firstColumn taken from the
+                    // range that Cells.CreateRange returns.
+                    Range range = cells.CreateRange(row1, col1, row2 - row1 + 1, col2 - col1 + 1);
                     if (range != null)
                     {
                         ChangeType changeStatus;
@@ -3024,19 +3023,19 @@ namespace MakeDiffs
 
             if (cellArray.Rows > 0 && cellArray.Columns > 0 && options.MarkCells)
             {
-                int col1, row1;
+                int row1, col1;
                 // The range is rebuilt from the top-left corner and the stored dimensions, not
                 // from the second corner in Range1/Range2. When comparing by columns, rows and
                 // columns are swapped back to sheet order.
-                CellsHelper.CellNameToIndex(spreadsheetRange.Split(new char[] { ':' })[0], out col1, out row1);
+                CellsHelper.CellNameToIndex(spreadsheetRange.Split(new char[] { ':' })[0], out row1, out col1);
                 Range range;
                 if (options.CompareDirection == CompareDirection.ByRows)
                 {
-                    range = cells.CreateRange(col1, row1, cellArray.Rows, cellArray.Columns);
+                    range = cells.CreateRange(row1, col1, cellArray.Rows, cellArray.Columns);
                 }
                 else
                 {
-                    range = cells.CreateRange(col1, row1, cellArray.Columns, cellArray.Rows);
+                    range = cells.CreateRange(row1, col1, cellArray.Columns, cellArray.Rows);
                 }
                 if (range != null)
                 {
