@@ -289,7 +289,7 @@ namespace MakeDiffs
 					int color1;
 					int color2;
 					byte pattern;
-					byte pointType;
+					byte borderType;
 					double tint1;
 					double tint2;
 					
@@ -329,7 +329,7 @@ namespace MakeDiffs
 							color1 = stream.ReadInt32();
 							color2 = stream.ReadInt32();
 							pattern = stream.ReadByte();
-							pointType = stream.ReadByte();
+							borderType = stream.ReadByte();
 							tint1 = stream.ReadDouble();
 							tint2 = stream.ReadDouble();
 							
@@ -343,7 +343,7 @@ namespace MakeDiffs
 							cellStatus.PreviousColor1 = color1;
 							cellStatus.PreviousColor2 = color2;
 							cellStatus.PreviousPattern = pattern;
-							cellStatus.PreviousBorderType = pointType;
+							cellStatus.PreviousBorderType = borderType;
 							cellStatus.PreviousTint1 = tint1;
 							cellStatus.PreviousTint2 = tint2;
 							

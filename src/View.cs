@@ -96,9 +96,9 @@ namespace MakeDiffs
   {
     #region Constructors
 
-    public DiffResult(StringList peicesOld, StringList piecesNew, IList<DiffBlock> blocks)
+    public DiffResult(StringList piecesOld, StringList piecesNew, IList<DiffBlock> blocks)
     {
-      this.PiecesOld = peicesOld;
+      this.PiecesOld = piecesOld;
       this.PiecesNew = piecesNew;
       this.DiffBlocks = blocks;
     }
@@ -379,13 +379,13 @@ namespace MakeDiffs
 
     public void AddData(int row, int column, string value, string formula, string format)
     {
-      // The flag is set when row differs from the previous call, meaning a new row has started;
-      // only then is no cell separator written.
-      bool sameRow = false;
+      // Set when row differs from the previous call, meaning a new row has started; only then is
+      // no cell separator written.
+      bool newRow = false;
 
       if (this.currentRow != row)
       {
-        sameRow = true;
+        newRow = true;
         this.currentRow = row;
       }
       else
@@ -414,7 +414,7 @@ namespace MakeDiffs
         {
           valuePart = values[i];
 
-          if (!sameRow)
+          if (!newRow)
           {
             if (i > 0)
             {
@@ -428,7 +428,7 @@ namespace MakeDiffs
               }
             }
           }
-          else sameRow = false;
+          else newRow = false;
 
           if (this.useMemoryBuffer)
           {
@@ -440,9 +440,9 @@ namespace MakeDiffs
           }
         }
       }
-      else if (sameRow)
+      else if (newRow)
       {
-        sameRow = false;
+        newRow = false;
       }
 
       // A non-empty formula or format follows the value after a lineSeparator, and only when it is
