@@ -209,9 +209,7 @@ namespace MakeDiffs
             else if (m.Msg == WM_COPYDATA)
             {
                 var copyData = (Utilities.COPYDATASTRUCT)Marshal.PtrToStructure(m.LParam, typeof(Utilities.COPYDATASTRUCT));
-                int copyType = (int)(IntPtr.Size == 4
-                                                       ? (Int64)(int)copyData.dwData
-                                                       : ((IntPtr)copyData.dwData).ToInt64());
+                int copyType = (int)copyData.dwData.ToInt64();
                 if (copyType == 0x000A)
                 {
                     var data = Marshal.PtrToStringAuto(copyData.lpData);
