@@ -451,10 +451,8 @@ namespace MakeDiffs
                 if (options.UseTPL)
                 {
                     System.Threading.Tasks.Task<bool>[] tasks = new System.Threading.Tasks.Task<bool>[2];
-                    // The same options instance is assigned to both locals and then changed in
-                    // place. Both locals see the last FileIndex written, 2, unless
-                    // MakeDiffsOptions is a value type. With a value type, each local is its own
-                    // copy.
+                    // MakeDiffsOptions is a struct, so each local is its own copy with its own
+                    // FileIndex.
                     MakeDiffsOptions options1 = options; options1.FileIndex = 1;
                     MakeDiffsOptions options2 = options; options2.FileIndex = 2;
                     // The workers catch their own errors and set ProcessFailed. WaitAll therefore
